@@ -35,7 +35,7 @@ internal sealed class TransportFields
     public string? Mode;        // xhttp / httpupgrade
     public string? Extra;       // xhttp advanced extra (raw JSON)
     public string? Finalmask;   // hysteria-shared extra (raw JSON)
-    public string? Headers;     // grpc advanced headers (raw JSON)
+    public string? Headers;     // ws / httpupgrade / xhttp extra headers (raw JSON)
     public bool MultiMode;      // grpc multiMode
 }
 

@@ -8,7 +8,11 @@ using Calmevel.Core.Config;
 
 namespace Calmevel.Core.Tunnel;
 
-public sealed record ServerTestResult(int? LatencyMs, string? Country, string? Ip, string? Error);
+public sealed record ServerTestResult(int? LatencyMs, string? Country, string? Ip, string? Error)
+{
+    /// <summary>A request went through: there is a latency and no error.</summary>
+    public bool Ok => Error is null && LatencyMs is not null;
+}
 
 /// <summary>
 /// Test one server by actually connecting through it:
