@@ -16,7 +16,7 @@ internal sealed class TunnelController {
     private CancellationTokenSource? _run;
     private Process? _xray;
     private NetworkSetup? _network;
-    private HelperStatus _status = new() { State = TunnelState.Idle, Version = TunnelHost.Version };
+    private HelperStatus _status = new() { State = TunnelState.Disconnected, Version = TunnelHost.Version };
     /// <summary>
     /// Volatile because StopAsync sets it without holding _gate while WatchXrayAsync reads it.
     /// </summary>
@@ -63,7 +63,7 @@ internal sealed class TunnelController {
                 await StopCoreAsync(keepError: true);
                 // Blocking tells the window whether the kill switch is still cutting traffic after
                 // the failure.
-                Set(s => s with { State = TunnelState.Idle, Error = reason, Blocking = KillSwitch.Active });
+                Set(s => s with { State = TunnelState.Disconnected, Error = reason, Blocking = KillSwitch.Active });
             }
         } finally {
             _gate.Release();
@@ -92,11 +92,11 @@ internal sealed class TunnelController {
 
         var plan = TunnelPlanner.Plan(appConfig,
                                       rulesDir: request.RulesDir ?? EngineDir,
-                                      resolveAll: hosts => TunnelPlanner.ResolveAll(hosts),
-                                      physicalAdapterName: _network.Physical.Name,
-                                      freeLoopbackPorts: TunnelPlanner.FreeLoopbackPorts,
-                                      accessLogPath: request.Verbose ? AccessLogPath() : null,
-                                      preferredLocalPort: request.LocalProxyPort);
+                                      resolve: hosts => TunnelPlanner.ResolveAll(hosts),
+                                      physicalInterface: _network.Physical.Name,
+                                      freePorts: TunnelPlanner.FreeLoopbackPorts,
+                                      accessLog: request.Verbose ? AccessLogPath() : null,
+                                      localProxyPort: request.LocalProxyPort);
         Log.Write($"connect: windows {Environment.OSVersion.Version}, os {RuntimeInformation.OSArchitecture}, app {RuntimeInformation.ProcessArchitecture}");
         Log.Write($"connect: planned {plan.Probes.Count} route(s), {plan.ServerIps.Count} server ip(s), adapter {_network.Physical.Name}, kill switch {request.KillSwitch}");
 
@@ -157,8 +157,8 @@ internal sealed class TunnelController {
         // The other routes are checked in the background; every result is published as it comes back.
         var recorder = new ExitsRecorder(plan.Probes[0].OutboundTag, exits => Set(s => s with { Exits = exits }));
         foreach (var probe in plan.Probes.Skip(1))
-            _ = Task.Run(async () => recorder.Record(probe.OutboundTag, await ExitProbe.RunAsync(probe, attemptsPerUrl: 2, ct)), ct);
-        var primary = await ExitProbe.RunAsync(plan.Probes[0], attemptsPerUrl: 3, ct);
+            _ = Task.Run(async () => recorder.Record(probe.OutboundTag, await ExitProbe.RunAsync(probe, attempts: 2, ct)), ct);
+        var primary = await ExitProbe.RunAsync(plan.Probes[0], attempts: 3, ct);
         Log.Write("connect: server check -> " + (primary.Error is null ? $"{primary.Country} {primary.Ip}" : "failed: " + primary.Error));
         recorder.Record(plan.Probes[0].OutboundTag, primary);
 
@@ -255,7 +255,7 @@ internal sealed class TunnelController {
             var reason = "The connection was lost. " + XrayFailure();
             // A kill switch the user asked for stays on after a lost connection.
             await StopCoreAsync(keepError: true, keepKillSwitch: request.KillSwitch);
-            Set(s => s with { State = TunnelState.Idle, Error = reason, Blocking = KillSwitch.Active });
+            Set(s => s with { State = TunnelState.Disconnected, Error = reason, Blocking = KillSwitch.Active });
         } finally {
             _gate.Release();
         }
@@ -270,7 +270,7 @@ internal sealed class TunnelController {
         try {
             Set(s => s with { State = TunnelState.Disconnecting, Error = null });
             await StopCoreAsync(keepError: false);
-            Set(s => s with { State = TunnelState.Idle, ConnectedAt = null, Exits = null, Error = null, Blocking = false });
+            Set(s => s with { State = TunnelState.Disconnected, ConnectedAt = null, Exits = null, Error = null, Blocking = false });
         } finally {
             _gate.Release();
         }
@@ -347,7 +347,7 @@ internal sealed class ExitsRecorder {
     public ExitsRecorder(string primary, Action<RouteExits> publish) {
         _exits = new RouteExits { Primary = primary };
         _publish = publish;
-        publish(_exits with { }); // show the empty list straight away, so the window can start drawing
+        publish(new RouteExits { Primary = primary }); // show the empty list straight away, so the window can start drawing
     }
 
     public void Record(string tag, RouteExits.Exit exit) {

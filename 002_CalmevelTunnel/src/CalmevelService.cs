@@ -1,0 +1,39 @@
+using System.Security.Principal;
+using System.ServiceProcess;
+using Calmevel.Core.Tunnel;
+
+namespace Calmevel.Tunnel;
+
+/// <summary>The Windows service CalmevelHelper (what <c>--service</c> runs): the tunnel controller,
+/// and the pipe server that the window talks to.</summary>
+internal sealed class CalmevelService : ServiceBase {
+    private TunnelController? _controller;
+    private CancellationTokenSource? _quit;
+    private Task? _pipe;
+
+    public CalmevelService() {
+        ServiceName = "CalmevelHelper";
+        CanStop = true;
+        CanShutdown = true;
+    }
+
+    protected override void OnStart(string[] args) {
+        Log.Write($"service started (version {TunnelHost.Version})");
+        _controller = new TunnelController();
+        _quit = new CancellationTokenSource();
+        // Any locally signed-in user may use the pipe; PipeServer itself turns network logons away.
+        var users = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+        var server = new PipeServer(HelperPipe.ServiceName, users, _controller, _quit);
+        _pipe = Task.Run(server.RunAsync);
+    }
+
+    protected override void OnStop() {
+        _quit?.Cancel();
+        // Gives back the adapter, routes and kill switch before the process ends.
+        _controller?.ShutdownAsync().GetAwaiter().GetResult();
+        try { _pipe?.Wait(TimeSpan.FromSeconds(5)); } catch { }
+        Log.Write("service stopped");
+    }
+
+    protected override void OnShutdown() => OnStop();
+}
