@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
 using Calmevel.App.Services;
 using Calmevel.App.ViewModels;
-using Calmevel.Core.Helper;
 
 namespace Calmevel.App;
 

@@ -121,7 +121,7 @@ public sealed partial class HomePage : Page
         // After a failure the available update is checked again before installing, so the retry
         // does not reuse the result that failed.
         if (UpdateService.Instance.State == UpdateState.Failed && UpdateService.Instance.Available is not null)
-            await UpdateService.Instance.CheckAsync();
+            await UpdateService.Instance.CheckAsync(manual: true);
 
         await UpdatePrompt.ConfirmAndInstallAsync(XamlRoot);
     }
@@ -165,7 +165,7 @@ public sealed partial class HomePage : Page
         HeroServer.Text = selected is null ? "No server yet" : selected.DisplayName;
         // Connect stays disabled without a server and while a tunnel operation is in progress, so
         // clicks cannot overlap.
-        PowerButton.IsEnabled = selected is not null && _model.State != Calmevel.Core.Tunnel.TunnelState.Working;
+        PowerButton.IsEnabled = selected is not null && !_model.IsWorking;
         // No AutomationProperties here: the button is an icon, and announcing "Icon Button" would hand a screen-reader
         // user the same information the icon already gives everyone else.
         ToolTipService.SetToolTip(PowerButton, _model.IsActive ? "Disconnect" : "Connect");

@@ -9,8 +9,6 @@ using Calmevel.Core.Config;
 
 using RoutingRule = Calmevel.Core.Config.RoutingRule;
 
-using Settings = Calmevel.Core.Config.Settings;
-
 namespace Calmevel.App.Pages;
 
 /// The rules, shown in the order the service tries them; dragging a rule changes

@@ -63,7 +63,7 @@ public sealed partial class SettingsPage : Page
         Grid.SetColumnSpan(CheckUpdateButton, showInstall ? 1 : 2);
     }
 
-    private async void CheckUpdate_Click(object sender, RoutedEventArgs e) => await UpdateService.Instance.CheckAsync(userInitiated: true);
+    private async void CheckUpdate_Click(object sender, RoutedEventArgs e) => await UpdateService.Instance.CheckAsync(manual: true);
 
     private async void InstallUpdate_Click(object sender, RoutedEventArgs e) => await UpdatePrompt.ConfirmAndInstallAsync(XamlRoot);
 

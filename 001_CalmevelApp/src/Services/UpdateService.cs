@@ -214,9 +214,9 @@ public sealed class UpdateService
             if (model.IsActive)
             {
                 await model.DisconnectAsync();
-                // Waits up to 40 × 250 ms = 10 seconds for the tunnel to reach Disconnected or
-                // Error, then goes on to start the installer regardless.
-                for (var i = 0; i < 40 && model.State is not (Calmevel.Core.Tunnel.TunnelState.Disconnected or Calmevel.Core.Tunnel.TunnelState.Error); i++)
+                // Waits up to 40 × 250 ms = 10 seconds for the tunnel to reach Disconnected, then
+                // goes on to start the installer regardless.
+                for (var i = 0; i < 40 && model.State is not Calmevel.Core.Tunnel.TunnelState.Disconnected; i++)
                     await Task.Delay(250);
             }
 

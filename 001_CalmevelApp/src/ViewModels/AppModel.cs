@@ -329,16 +329,16 @@ public sealed partial class AppModel : ObservableObject
         Servers.Servers.Select(s => new ServerItem(
             Id: s.Id,
             Name: s.DisplayName,
-            Country: s.CountryCode,
-            Protocol: s.Parsed is { } p ? $"{p.ProtocolLabel} · {p.Transport} · {p.Security}" : "This server’s link can’t be read",
+            CountryCode: s.CountryCode,
+            Subtitle: s.Parsed is { } p ? $"{p.ProtocolLabel} · {p.Transport} · {p.Security}" : "This server’s link can’t be read",
             Address: s.Parsed is { } q ? $"{q.Host}:{q.Port}" : "",
             Warning: s.Parsed?.Warning,
-            Active: s.Id == Servers.Selected?.Id,
-            Usable: s.Parsed is not null,
-            Url: s.Stored.Url,
-            Result: PingText(s.Id),
-            ResultKind: PingKind(s.Id),
-            ResultTip: PingTip(s.Id),
+            Selected: s.Id == Servers.Selected?.Id,
+            Readable: s.Parsed is not null,
+            Link: s.Stored.Url,
+            PingText: PingText(s.Id),
+            PingKind: PingKind(s.Id),
+            PingTip: PingTip(s.Id),
             Testing: _pings.TryGetValue(s.Id, out var st) && st.Testing))
         .ToList();
 
@@ -411,9 +411,9 @@ public sealed partial class AppModel : ObservableObject
         Routing.Rules.Select(r => new RuleItem(
             Id: r.Id,
             Name: r.Name,
-            Match: ConfigRouting.DescribeMatch(r.Match),
-            Destination: ConfigRouting.TargetLabel(r.Target, Servers.List.Servers),
-            DestinationKind: r.Target switch { RuleTarget.BlockTarget => "block", RuleTarget.DirectTarget => "direct", _ => "server" },
+            Description: ConfigRouting.DescribeMatch(r.Match),
+            TargetLabel: ConfigRouting.TargetLabel(r.Target, Servers.List.Servers),
+            TargetKind: r.Target switch { RuleTarget.BlockTarget => "block", RuleTarget.DirectTarget => "direct", _ => "server" },
             Enabled: r.Enabled,
             Rule: r))
         .ToList();

@@ -1,8 +1,10 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System;
-    using System.Diagnostics.CodeAnalysis;
-    using System.Runtime.CompilerServices;
+    // global:: because inside Microsoft.Windows a plain System binds to Microsoft.Windows.System.
+    using global::System;
+    using global::System.Diagnostics.CodeAnalysis;
+    using global::System.Runtime.CompilerServices;
+    using global::System.Runtime.InteropServices;
 
     using WinRT;
 
@@ -25,5 +27,13 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
             // Initialize the Windows App Runtime
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
+    }
+
+    internal static class NativeMethods
+    {
+        /// <summary>Loads Microsoft.WindowsAppRuntime.dll from the app's folder and registers the
+        /// runtime's WinRT types for this process; returns an HRESULT.</summary>
+        [DllImport("Microsoft.WindowsAppRuntime.dll", CharSet = CharSet.Unicode, ExactSpelling = true)]
+        internal static extern int WindowsAppRuntime_EnsureIsLoaded();
     }
 }
