@@ -44,7 +44,8 @@ public class RoutingTests
         var rules = RulesOf(built);
         Assert.Equal(["tunnel-dns", Routing.RestRuleId], rules.Select(r => S(r!["ruleTag"])));
         Assert.Equal(("server-p", "53"), (S(rules[0]!["outboundTag"]), S(rules[0]!["port"])));
-        Assert.Equal(("direct", "0.0.0.0/0"), (S(rules[1]!["outboundTag"]), S(rules[1]!["ip"]![0])));
+        Assert.Equal(("direct", "tcp,udp"), (S(rules[1]!["outboundTag"]), S(rules[1]!["network"])));
+        Assert.Null(rules[1]!["ip"]);
 
         Assert.Empty(RulesOf(Routing.BuildConfig(Primary, [Primary], [], new RuleTarget.Server("p"))));
         Assert.Empty(RulesOf(Routing.BuildConfig(Primary, [Primary], [], RuleTarget.Selected)));

@@ -42,6 +42,8 @@ public class ShareLinkTests
         Assert.Equal(("/ws", "cdn.example.com"), (S(stream["wsSettings"]!["path"]), S(stream["wsSettings"]!["host"])));
         Assert.Equal("vm.example.com", S(stream["tlsSettings"]!["serverName"]));
 
+        Assert.Equal("vm", One("vmess://" + json + "#@example_channel").Name);
+
         var u = One($"vmess://{Id}@1.2.3.4:10086?type=grpc&serviceName=svc&mode=multi#g");
         Assert.Equal("svc", S(u.Outbound["streamSettings"]!["grpcSettings"]!["serviceName"]));
         Assert.True((bool)u.Outbound["streamSettings"]!["grpcSettings"]!["multiMode"]!);
@@ -49,13 +51,20 @@ public class ShareLinkTests
     }
 
     [Fact]
-    public void TrojanDefaultsToTlsAndWarnsWhenTheCertificateIsNotChecked()
+    public void TrojanDefaultsToTlsAndWarnsThatAllowInsecureIsGoneButReadsThePin()
     {
-        var s = One("trojan://secret@trojan.example.com:443?sni=t.example.com&allowInsecure=1#t");
+        var s = One("trojan://secret@trojan.example.com:443?sni=t.example.com&allowInsecure=1&pcs=AB:cd:01#t");
+        var tls = s.Outbound["streamSettings"]!["tlsSettings"]!;
         Assert.Equal("secret", S(s.Outbound["settings"]!["servers"]![0]!["password"]));
         Assert.Equal("tls", s.Security);
-        Assert.Equal("t.example.com", S(s.Outbound["streamSettings"]!["tlsSettings"]!["serverName"]));
-        Assert.NotNull(s.Warning);
+        Assert.Equal(("t.example.com", "ABcd01"), (S(tls["serverName"]), S(tls["pinnedPeerCertSha256"])));
+        Assert.Null(tls["allowInsecure"]);
+        Assert.Contains("certificate check", s.Warning);
+
+        var hy = One("hysteria2://pw@hy.example.com:443?insecure=1&pinSHA256=ef01#h");
+        Assert.Equal("ef01", S(hy.Outbound["streamSettings"]!["tlsSettings"]!["pinnedPeerCertSha256"]));
+        Assert.NotNull(hy.Warning);
+        Assert.Null(One("trojan://secret@trojan.example.com:443#t").Warning);
     }
 
     [Theory]
@@ -98,6 +107,7 @@ public class ShareLinkTests
         Assert.Equal(("PRIV", "PUB", "wg.example.com:51820"), (S(settings["secretKey"]), S(settings["peers"]![0]!["publicKey"]), S(settings["peers"]![0]!["endpoint"])));
         Assert.Equal(2, settings["address"]!.AsArray().Count);
         Assert.Equal(3, (int)settings["reserved"]![2]!);
+        Assert.Null(One("wireguard://PRIV@wg.example.com:51820?publickey=PUB").Outbound["settings"]!["address"]);
 
         var conf = One("[Interface]\nPrivateKey = PRIV\nAddress = 10.8.0.2/32\nMTU = 1420\n\n[Peer]\nPublicKey = PUB\nEndpoint = [2001:db8::1]:51820\n");
         Assert.Equal(("wireguard", "2001:db8::1", 51820, 1420), (conf.ProtocolName, conf.Host, conf.Port, (int)conf.Outbound["settings"]!["mtu"]!));
@@ -112,6 +122,12 @@ public class ShareLinkTests
         var (servers, errors) = ServerParser.ParseServers($"vless://{Id}@a.example.com:443#a\nvless://@nouser.example.com:443\ntrojan://pw@b.example.com:443#b");
         Assert.Equal(2, servers.Count);
         Assert.Contains("user id", Assert.Single(errors));
+
+        var json = One("""
+            { // exported from Xray
+              "outbounds": [ { "protocol": "trojan", "settings": { "servers": [ { "address": "j.example.com", "port": 443, "password": "pw", }, ] } }, /* direct */ ], }
+            """);
+        Assert.Equal(("j.example.com", 443), (json.Host, json.Port));
     }
 
     [Theory]
@@ -124,6 +140,9 @@ public class ShareLinkTests
     [InlineData("vless://" + Id + "@h.example.com:443?security=reality", "public key")]
     [InlineData("vless://" + Id + "@h.example.com:443?type=quic", "transport")]
     [InlineData("hello there", "Not a link")]
+    [InlineData("ss://YWVzLTI1Ni1jZmI6cHc@ss.example.com:8388", "method “aes-256-cfb”")]
+    [InlineData("https://sub.example.com:2096/sub/abc", "web address")]
+    [InlineData("https://sub.example.com/sub/abc", "web address")]
     public void RefusalsSayWhy(string text, string reason)
     {
         var (servers, errors) = ServerParser.ParseServers(text);

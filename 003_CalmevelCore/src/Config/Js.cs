@@ -13,6 +13,8 @@ public static class Js
 {
     private static readonly JsonSerializerOptions Compact = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private static readonly JsonSerializerOptions Pretty = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping, WriteIndented = true };
+    /// <summary>Comments and trailing commas, as Xray reads its config files.</summary>
+    private static readonly JsonDocumentOptions Lenient = new() { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
 
     public static bool Test(string input, string pattern, RegexOptions options = RegexOptions.None) =>
         Regex.IsMatch(input, pattern, options);
@@ -35,11 +37,11 @@ public static class Js
 
     /// <summary>Throws on text that isn't JSON, and on a literal null.</summary>
     public static JsonNode ParseJson(string text) =>
-        JsonNode.Parse(text) ?? throw new JsonException("The JSON is null");
+        JsonNode.Parse(text, documentOptions: Lenient) ?? throw new JsonException("The JSON is null");
 
     public static JsonNode? ParseJsonOrNull(string text)
     {
-        try { return JsonNode.Parse(text); }
+        try { return JsonNode.Parse(text, documentOptions: Lenient); }
         catch (JsonException) { return null; }
     }
 

@@ -303,6 +303,11 @@ public static class Routing
         // that case no DNS rule is added.
         if (cfgRules.Count > 0 && cfgRules[^1]?["ruleTag"]?.GetValue<string>() == RestRuleId)
         {
+            // An IP matcher leaves a request by name unmatched (domainStrategy AsIs), so the
+            // catch-all matches every connection instead.
+            var catchAll = cfgRules[^1]!.AsObject();
+            catchAll.Remove("ip");
+            catchAll["network"] = "tcp,udp";
             // This goes before the catch-all but after user rules, so a user rule that matches a
             // resolver address still takes precedence.
             cfgRules.Insert(cfgRules.Count - 1, new JsonObject

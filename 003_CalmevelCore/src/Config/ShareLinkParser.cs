@@ -11,6 +11,7 @@ internal sealed class Link
     public string Userinfo = "";
     public string Host = "";
     public int? Port;
+    public string Path = "";
     public Dictionary<string, string> Query = new();
     public string Fragment = "";
     /// <summary>

@@ -17,6 +17,13 @@ public static class ShareLinks
 
     static readonly HashSet<string> Networks = ["raw", "ws", "grpc", "xhttp", "httpupgrade", "kcp"];
 
+    /// <summary>The Shadowsocks methods Xray has.</summary>
+    static readonly HashSet<string> ShadowsocksMethods = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "2022-blake3-aes-128-gcm", "2022-blake3-aes-256-gcm", "2022-blake3-chacha20-poly1305", "aes-256-gcm", "aes-128-gcm",
+        "chacha20-poly1305", "chacha20-ietf-poly1305", "xchacha20-poly1305", "xchacha20-ietf-poly1305", "none", "plain",
+    };
+
     /// <summary>One share link; a failure carries a plain reason and never throws.</summary>
     public static ParseResult ParseShareLink(string text)
     {
@@ -67,7 +74,7 @@ public static class ShareLinks
             rest = rest[..q];
         }
         int slash = rest.IndexOf('/');
-        if (slash >= 0) rest = rest[..slash];
+        if (slash >= 0) { link.Path = rest[slash..]; rest = rest[..slash]; }
 
         int at = rest.LastIndexOf('@');
         if (at >= 0) { link.Userinfo = rest[..at]; rest = rest[(at + 1)..]; }
@@ -109,15 +116,15 @@ public static class ShareLinks
     static ParsedServer Vmess(string text)
     {
         string body = text[(text.IndexOf("://", StringComparison.Ordinal) + 3)..];
+        int hash = body.IndexOf('#');
         // The uuid@host:port?… form reads like vless; the older form is base64 JSON.
-        if (body.Contains('@'))
+        if ((hash < 0 ? body : body[..hash]).Contains('@'))
         {
             var link = Read(text);
             var user = new JsonObject { ["id"] = UserOf(link, "user id"), ["security"] = link.Q("encryption") ?? "auto" };
             return Server("vmess", link, Vnext(link, user), Stream(link, "none"));
         }
 
-        int hash = body.IndexOf('#');
         var json = Encoding64.DecodeBase64Text(hash < 0 ? body : body[..hash]);
         if (json is null || Js.ParseJsonOrNull(json) is not JsonObject o)
             throw new ParseError("This VMess link isn’t valid base64 JSON.");
@@ -133,6 +140,7 @@ public static class ShareLinks
                 ["type"] = Field("net"), ["headerType"] = Field("type"), ["host"] = Field("host"),
                 ["path"] = Field("path"), ["security"] = Field("tls"), ["sni"] = Field("sni"),
                 ["alpn"] = Field("alpn"), ["fp"] = Field("fp"), ["allowInsecure"] = Field("allowInsecure"),
+                ["pcs"] = Field("pcs"),
             },
         };
         fields.Host = Js.NonEmpty(Field("add")) ?? throw new ParseError("The link has no server address.");
@@ -161,6 +169,8 @@ public static class ShareLinks
             : Encoding64.DecodeBase64Text(user) ?? throw new ParseError("This Shadowsocks link isn’t valid base64."));
         if (link.Q("plugin") is { } plugin)
             throw new ParseError($"The Shadowsocks plugin “{plugin.Split(';')[0]}” isn’t supported by Xray.");
+        if (!ShadowsocksMethods.Contains(method))
+            throw new ParseError($"The Shadowsocks method “{method}” isn’t supported by Xray.");
 
         var server = new JsonObject { ["address"] = link.Host, ["port"] = PortOf(link), ["method"] = method, ["password"] = password };
         return Server("shadowsocks", link, new JsonObject { ["servers"] = new JsonArray(server) }, new JsonObject());
@@ -182,6 +192,7 @@ public static class ShareLinks
         link.Query["security"] = "tls";
         link.Query.TryAdd("alpn", "h3");
         if (link.Q("insecure") is { } insecure) link.Query["allowInsecure"] = insecure;
+        if (link.Q("pinSHA256") is { } pin) link.Query["pcs"] = pin;
         var stream = Stream(link, "tls");
         stream["hysteriaSettings"] = new JsonObject { ["version"] = 2, ["auth"] = UserOf(link, "password") };
         if (link.Q("obfs") is { } obfs)
@@ -196,6 +207,8 @@ public static class ShareLinks
     /// <summary>socks and http: an address, and a user when the link names one (plain or base64).</summary>
     static ParsedServer Plain(string protocol, Link link)
     {
+        if (link.Path.Trim('/').Length > 0)
+            throw new ParseError("This is a web address, not a proxy server. For a subscription, open it and paste the text it shows.");
         var server = new JsonObject { ["address"] = link.Host, ["port"] = PortOf(link) };
         if (link.Userinfo.Length > 0)
         {
@@ -260,9 +273,10 @@ public static class ShareLinks
         var settings = new JsonObject
         {
             ["secretKey"] = privateKey,
-            ["address"] = Js.ToArray(Split(addresses)),
             ["peers"] = new JsonArray(peer),
         };
+        // Without one, Xray's default address applies.
+        if (Split(addresses) is { Count: > 0 } address) settings["address"] = Js.ToArray(address);
         if (Js.Number(mtu) is { } m) settings["mtu"] = (int)m;
         if (Split(reserved) is { Count: 3 } r && r.All(b => byte.TryParse(b, out _)))
             settings["reserved"] = new JsonArray(r.Select(b => (JsonNode?)int.Parse(b)).ToArray());
@@ -293,8 +307,8 @@ public static class ShareLinks
             Port = link.Port ?? 0,
             Transport = network == "raw" ? protocol : network,
             Security = security,
-            Warning = stream["tlsSettings"]?["allowInsecure"] is not null
-                ? "The server’s certificate isn’t checked (allowInsecure), so the connection can be intercepted."
+            Warning = stream["tlsSettings"] is not null && link.Q("allowInsecure") is "1" or "true"
+                ? "The link asks to skip the server’s certificate check, which Xray no longer does: a server without a valid certificate won’t connect."
                 : null,
             Outbound = outbound,
         };
@@ -374,8 +388,8 @@ public static class ShareLinks
             if ((link.Q("sni") ?? link.Q("peer")) is { } sni) tls["serverName"] = sni;
             if (link.Q("fp") is { } fp) tls["fingerprint"] = fp;
             if (link.Q("alpn") is { } alpn) tls["alpn"] = Js.ToArray(Split(alpn));
-            if (link.Q("allowInsecure") is "1" or "true") tls["allowInsecure"] = true;
             if (link.Q("vcn") is { } vcn) tls["verifyPeerCertByName"] = vcn;
+            if (link.Q("pcs") is { } pcs) tls["pinnedPeerCertSha256"] = pcs.Replace(":", "");
             stream["tlsSettings"] = tls;
         }
         else if (security == "reality")
