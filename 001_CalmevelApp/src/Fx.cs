@@ -69,7 +69,7 @@ public static class Fx
         var servers = added == 1 ? "1 server" : $"{added} servers";
         return (added, invalid.Count) switch
         {
-            (0, 0) => "No new servers: nothing there that isn’t in the list already.",
+            (0, 0) => "No new servers: there was nothing to add, or they’re all in the list already.",
             (0, _) => "Nothing was added: " + invalid[0],
             (_, 0) => $"Added {servers}.",
             (_, 1) => $"Added {servers}. One couldn’t be read: {invalid[0]}",

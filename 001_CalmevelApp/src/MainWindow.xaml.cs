@@ -13,8 +13,6 @@ public sealed partial class MainWindow : Window
     /// <summary>Set by App.QuitAsync, so the close that follows really closes.</summary>
     public bool Quitting { get; set; }
 
-    private bool _selecting;
-
     public MainWindow()
     {
         InitializeComponent();
@@ -38,16 +36,14 @@ public sealed partial class MainWindow : Window
             "settings" => (typeof(SettingsPage), SettingsItem),
             _ => (typeof(HomePage), HomeItem),
         };
-        // Selecting the item here must not navigate a second time.
-        _selecting = true;
         Nav.SelectedItem = item;
-        _selecting = false;
         ContentFrame.Navigate(type, parameter);
     }
 
-    private void Nav_SelectionChanged(NavigationView sender, NavigationViewSelectionChangedEventArgs args)
+    /// <summary>Invoked also for the item already selected, so "Rules" leaves the rule editor.</summary>
+    private void Nav_ItemInvoked(NavigationView sender, NavigationViewItemInvokedEventArgs args)
     {
-        if (!_selecting && args.SelectedItemContainer?.Tag is string page)
+        if (args.InvokedItemContainer?.Tag is string page)
             Navigate(page);
     }
 

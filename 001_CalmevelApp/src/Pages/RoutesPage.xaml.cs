@@ -23,9 +23,10 @@ public sealed class RouteRowVm
     public bool Error { get; init; }
     public bool Checking { get; init; }
     /// <summary>
-    /// Blocked or Error hides both the flow and flag icons; Direct is shown independently of them.
+    /// Blocked hides the whole flow, leaving only "Blocked"; Error hides the flag and shows its icon and
+    /// "Unreachable"; Direct is shown independently of them.
     /// </summary>
-    public Visibility FlowVisibility => Fx.Vis(!Blocked && !Error);
+    public Visibility FlowVisibility => Fx.Vis(!Blocked);
     public Visibility BlockedVisibility => Fx.Vis(Blocked);
     public Visibility ErrorVisibility => Fx.Vis(Error);
     public Visibility DirectVisibility => Fx.Vis(Direct);

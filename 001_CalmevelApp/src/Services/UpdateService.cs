@@ -62,7 +62,9 @@ public sealed class UpdateService
 
     /// <summary>The available version as x.y.z, or as the feed wrote it when it can't be parsed.</summary>
     public string AvailableVersion =>
-        Available is { } manifest ? UpdateFeed.TryParseVersion(manifest.Version)?.ToString(3) ?? manifest.Version : "";
+        Available is { } manifest
+            ? UpdateFeed.TryParseVersion(manifest.Version) is { } v ? $"{v.Major}.{v.Minor}.{Math.Max(v.Build, 0)}" : manifest.Version
+            : "";
 
     public void Dismiss()
     {
