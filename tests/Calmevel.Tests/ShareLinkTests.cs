@@ -43,6 +43,7 @@ public class ShareLinkTests
         Assert.Equal("vm.example.com", S(stream["tlsSettings"]!["serverName"]));
 
         Assert.Equal("vm", One("vmess://" + json + "#@example_channel").Name);
+        Assert.False(ShareLinkEdit.Supports("vmess://" + json + "#@example_channel"));
 
         var u = One($"vmess://{Id}@1.2.3.4:10086?type=grpc&serviceName=svc&mode=multi#g");
         Assert.Equal("svc", S(u.Outbound["streamSettings"]!["grpcSettings"]!["serviceName"]));

@@ -33,7 +33,7 @@ public static class ShareLinkEdit
         string scheme = match.Groups[1].Value.ToLowerInvariant();
         // Other protocols either carry TLS settings in a shape this build does
         // not edit (streamSettings of a JSON outbound), or have no TLS at all.
-        return scheme is "vless" or "trojan" || (scheme == "vmess" && trimmed.Contains('@'));
+        return scheme is "vless" or "trojan" || (scheme == "vmess" && trimmed.Split('#')[0].Contains('@'));
     }
 
     /// <summary>The link's current values, percent-decoded for display.</summary>
