@@ -117,6 +117,7 @@ public sealed partial class LogPage : Page
             // Resetting to 0 makes a file that appears later be read from its start.
             bool was = _position > 0;
             _position = 0;
+            _partialLine = "";
             return (lines, was);
         }
 

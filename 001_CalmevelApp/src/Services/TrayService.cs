@@ -126,7 +126,9 @@ public sealed class TrayService : IDisposable
         if (_shownConnected != connected)
         {
             _shownConnected = connected;
+            var old = _icon.Icon;
             _icon.Icon = Load(connected ? "tray-on.ico" : "tray-off.ico");
+            old?.Dispose();
         }
 
         var server = _model.SelectedServer;

@@ -39,7 +39,8 @@ public sealed class UpdateService
         // client.
         var handler = new HttpClientHandler { UseCookies = false };
         // The infinite client timeout leaves each caller to bound its own request: the feed check
-        // uses a 20-second token, while the installer download has no time limit.
+        // uses a 20-second token, while the installer download stops only when nothing arrives
+        // for 60 seconds.
         var http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
         http.DefaultRequestHeaders.UserAgent.ParseAdd("Calmevel/" + Installed.ToString(3));
         return http;
@@ -163,7 +164,8 @@ public sealed class UpdateService
             installer = Path.Combine(dir, "Calmevel-Setup-" + AvailableVersion + ".exe");
 
             Set(UpdateState.Downloading, "Downloading…", 0);
-            using (var response = await Http.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead))
+            using var stalled = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            using (var response = await Http.GetAsync(manifest.Url, HttpCompletionOption.ResponseHeadersRead, stalled.Token))
             {
                 if (!response.IsSuccessStatusCode)
                     throw new HttpRequestException($"The download failed ({(int)response.StatusCode}).");
@@ -179,8 +181,9 @@ public sealed class UpdateService
                     long total = 0;
                     var lastPaint = Stopwatch.StartNew();
                     int read;
-                    while ((read = await net.ReadAsync(buffer)) > 0)
+                    while ((read = await net.ReadAsync(buffer, stalled.Token)) > 0)
                     {
+                        stalled.CancelAfter(TimeSpan.FromSeconds(60));
                         total += read;
                         if (total > 300L * 1024 * 1024)
                             throw new InvalidDataException("The download is larger than expected, so it was stopped.");

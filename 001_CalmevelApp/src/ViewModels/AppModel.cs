@@ -33,7 +33,7 @@ public sealed record RouteLine(string Id, string Name, RuleTarget Target, string
 /// <remarks>
 /// It also starts, stops and switches the tunnel through the helper, and runs the server tests.
 /// </remarks>
-public sealed partial class AppModel : ObservableObject
+public sealed partial class AppModel : ObservableObject, INotifyPropertyChanged
 {
     public static AppModel Instance { get; } = new();
 
@@ -110,6 +110,13 @@ public sealed partial class AppModel : ObservableObject
         // must be removed twice.
         add { if (value is not null) _listeners.Add(value); }
         remove { if (value is not null) _listeners.Remove(value); }
+    }
+
+    // Bindings subscribe through the interface; they join the same list.
+    event PropertyChangedEventHandler? INotifyPropertyChanged.PropertyChanged
+    {
+        add => PropertyChanged += value;
+        remove => PropertyChanged -= value;
     }
 
     private void OnUi(Action action)
