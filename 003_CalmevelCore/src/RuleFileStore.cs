@@ -109,7 +109,7 @@ public sealed class RuleFileStore
                 File.Move(tmp, destination, overwrite: true);
                 return null;
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception e) { lastError = e.Message; continue; }
             finally { try { File.Delete(tmp); } catch { } }
         }

@@ -144,6 +144,7 @@ public class ShareLinkTests
     [InlineData("ss://YWVzLTI1Ni1jZmI6cHc@ss.example.com:8388", "method “aes-256-cfb”")]
     [InlineData("https://sub.example.com:2096/sub/abc", "web address")]
     [InlineData("https://sub.example.com/sub/abc", "web address")]
+    [InlineData("""{ "protocol": "trojan", "tag": 5 }""", "cannot be converted")]
     public void RefusalsSayWhy(string text, string reason)
     {
         var (servers, errors) = ServerParser.ParseServers(text);

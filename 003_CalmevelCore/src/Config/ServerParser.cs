@@ -155,7 +155,7 @@ public static class ServerParser
         if ((t.StartsWith('{') || t.StartsWith('[')) && !HasWireGuardSection(t))
         {
             try { servers.AddRange(ParseXrayJson(t)); return (servers, errors); }
-            catch (ParseError e) { errors.Add(e.Message); return (servers, errors); }
+            catch (Exception e) { errors.Add(e.Message); return (servers, errors); }
         }
 
         if (HasWireGuardSection(t))

@@ -124,7 +124,7 @@ public static class AccessLog
             // and the host is all this entry shows anyway.
             if (!Uri.TryCreate(target, UriKind.Absolute, out var uri))
                 return ("http", target, null);
-            return ("http", uri.Host, uri.Port);
+            return ("http", uri.Host.Trim('[', ']'), uri.Port);
         }
 
         var network = "";
