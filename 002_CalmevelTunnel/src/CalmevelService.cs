@@ -10,6 +10,7 @@ internal sealed class CalmevelService : ServiceBase {
     private TunnelController? _controller;
     private CancellationTokenSource? _quit;
     private Task? _pipe;
+    private volatile bool _stopping;
 
     public CalmevelService() {
         ServiceName = "CalmevelHelper";
@@ -25,9 +26,13 @@ internal sealed class CalmevelService : ServiceBase {
         var users = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
         var server = new PipeServer(HelperPipe.ServiceName, users, _controller, _quit);
         _pipe = Task.Run(server.RunAsync);
+        // A shutdown request from the window ends the pipe server; the service then stops too, and
+        // the window starts it again when it next connects.
+        _pipe.ContinueWith(_ => { if (!_stopping) Stop(); });
     }
 
     protected override void OnStop() {
+        _stopping = true;
         _quit?.Cancel();
         // Gives back the adapter, routes and kill switch before the process ends.
         _controller?.ShutdownAsync().GetAwaiter().GetResult();

@@ -160,8 +160,11 @@ internal sealed class PipeServer
                         _ = Task.Run(() => _controller.StartAsync(request));
                         break;
                     case "stop":
-                    case "shutdown":
                         _ = Task.Run(_controller.StopAsync);
+                        break;
+                    case "shutdown":
+                        // The window is quitting: the tunnel stops, then the helper itself.
+                        _ = Task.Run(async () => { await _controller.StopAsync(); _quit.Cancel(); });
                         break;
                     case "status":
                         Enqueue(outbox, _controller.Status);

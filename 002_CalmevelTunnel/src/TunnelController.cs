@@ -265,7 +265,8 @@ internal sealed class TunnelController {
         // Flag and cancel come before the gate so a connect in progress aborts instead of holding
         // the gate until it finishes.
         _stopRequested = true;
-        _run?.Cancel();
+        // An operation inside the gate may have disposed it already; it has cancelled it first.
+        try { _run?.Cancel(); } catch (ObjectDisposedException) { }
         await _gate.WaitAsync();
         try {
             Set(s => s with { State = TunnelState.Disconnecting, Error = null });
@@ -301,6 +302,8 @@ internal sealed class TunnelController {
             await KillSwitch.DisableAsync();
         else if (keepError)
             _ = KillSwitch.Active;
+        // Cancelled first, so the background probes of this session stop with it.
+        _run?.Cancel();
         _run?.Dispose();
         _run = null;
         Set(s => s with { ConnectedAt = null });
