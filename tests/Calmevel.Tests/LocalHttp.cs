@@ -5,7 +5,7 @@ using System.Text;
 namespace Calmevel.Tests;
 
 /// <summary>A one-request-per-connection HTTP server on 127.0.0.1 for the tests: each request's path
-/// goes to <c>answer</c>, which gives the status and the body.</summary>
+/// goes to <c>answer</c>, which gives the status and the body; status 0 never answers.</summary>
 sealed class LocalHttp : IDisposable
 {
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
@@ -32,6 +32,7 @@ sealed class LocalHttp : IDisposable
                     var path = request.Split(' ').ElementAtOrDefault(1) ?? "";
                     lock (Paths) Paths.Add(path);
                     var (status, body) = answer(path);
+                    if (status == 0) { try { await Task.Delay(Timeout.Infinite, _stop.Token); } catch { } return; }
                     var head = $"HTTP/1.1 {status} X\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n";
                     await stream.WriteAsync(Encoding.ASCII.GetBytes(head).Concat(body).ToArray());
                 });

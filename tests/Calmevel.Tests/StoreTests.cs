@@ -81,11 +81,11 @@ public class StoreTests
         var big = new byte[4096];
         using var server = new LocalHttp(path =>
             path.Contains("Iran") && path.Contains("/releases/") ? (404, [])     // first Iran address fails
-            : path.Contains("Loyalsoldier") && path.Contains("/releases/") ? Stall()  // first China address times out
+            : path.Contains("Loyalsoldier") && path.Contains("/releases/") ? (0, [])   // first China address times out
             : path.Contains("russia") ? (200, new byte[10])                      // too small everywhere
             : (200, big));
         using var dir = new TempDir();
-        var store = new RuleFileStore(dir.Path, new HttpClient(new ToLocal(server.Port)) { Timeout = TimeSpan.FromSeconds(1) });
+        var store = new RuleFileStore(dir.Path, new HttpClient(new ToLocal(server.Port)) { Timeout = TimeSpan.FromSeconds(2) });
         var iranSite = RuleFiles.Get(RuleFileId.IrSite).FileName;
         var chinaIp = RuleFiles.Get(RuleFileId.CnIp).FileName;
         var russiaIp = RuleFiles.Get(RuleFileId.RuIp).FileName;
@@ -103,8 +103,6 @@ public class StoreTests
         Assert.Empty(store.Downloading);
         Assert.Equal([iranSite], Directory.GetFiles(dir.Path).Select(Path.GetFileName).Where(n => n == iranSite));
     }
-
-    static (int, byte[]) Stall() { Thread.Sleep(3000); return (200, []); }
 
     [Fact]
     public void ListsNameTheirFilesOnce()
