@@ -23,7 +23,7 @@ public sealed class RuleFileStore
 
     public event Action? Changed;
 
-    public string Directory_ => _dir;
+    public string Folder => _dir;
     public RuleFileStore(string dir, HttpClient? http = null)
     {
         _dir = dir;

@@ -24,7 +24,7 @@ internal sealed class CalmevelService : ServiceBase {
         _quit = new CancellationTokenSource();
         // Any locally signed-in user may use the pipe; PipeServer itself turns network logons away.
         var users = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
-        var server = new PipeServer(HelperPipe.ServiceName, users, _controller, _quit);
+        var server = new PipeServer(HelperPipe.PipeName, users, _controller, _quit);
         _pipe = Task.Run(server.RunAsync);
         // A shutdown request from the window ends the pipe server; the service then stops too, and
         // the window starts it again when it next connects.

@@ -190,7 +190,7 @@ internal sealed class TunnelController {
 
     private void StartXray(JsonObject config) {
         _xrayLog.Clear();
-        var inf = new ProcessStartInfo(XrayPath, "run -format json -c stdin:") {
+        var startInfo = new ProcessStartInfo(XrayPath, "run -format json -c stdin:") {
             WorkingDirectory = EngineDir,
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
@@ -198,7 +198,7 @@ internal sealed class TunnelController {
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        var xray = Process.Start(inf) ?? throw new InvalidOperationException("Couldn’t start Xray");
+        var xray = Process.Start(startInfo) ?? throw new InvalidOperationException("Couldn’t start Xray");
         Native.KillOnHelperExit(xray);
         // Handlers are attached before the reads begin so no early line is lost.
         xray.OutputDataReceived += (_, e) => CaptureOutput(e.Data);

@@ -316,7 +316,7 @@ public sealed partial class HomePage : Page
         RouteExits.Exit? exit = _model.Exits is { } exits && exits.Exits.TryGetValue(tag, out var e) ? e : null;
 
         // The flag falls back to the server's own country while the exit has not reported one.
-        var chip = line.Target is RuleTarget.Server g ? _model.ServerById(g.Id ?? line.PrimaryId) : null;
+        var server = line.Target is RuleTarget.Server target ? _model.ServerById(target.Id ?? line.PrimaryId) : null;
         // A row counts as checking until its exit reports an IP or an error. An exit that has not
         // reported yet also counts as checking.
         return new RouteRowVm
@@ -324,7 +324,7 @@ public sealed partial class HomePage : Page
             Name = line.Name,
             Direct = line.IsDirect,
             Ip = exit?.Ip,
-            FlagCode = exit?.Country ?? chip?.CountryCode,
+            FlagCode = exit?.Country ?? server?.CountryCode,
             Error = exit?.Error is not null,
             Tooltip = exit?.Error is { } reason ? $"Unreachable: {reason}" : null,
             Checking = exit is null || (exit.Ip is null && exit.Error is null),

@@ -99,8 +99,8 @@ public sealed partial class RuleEditorPage : Page
 
     private void FillTargets()
     {
-        var options = new List<TargetOption2> { new("Selected server", RuleTarget.Selected) };
-        options.AddRange(_model.Servers.Servers.Select(s => new TargetOption2(s.DisplayName, new RuleTarget.Server(s.Id))));
+        var options = new List<TargetOption> { new("Selected server", RuleTarget.Selected) };
+        options.AddRange(_model.Servers.Servers.Select(s => new TargetOption(s.DisplayName, new RuleTarget.Server(s.Id))));
         options.Add(new("Direct (no VPN)", RuleTarget.Direct));
         options.Add(new("Block", RuleTarget.Block));
         // A rule may point at a server that no longer exists; without this entry FindIndex returns
@@ -109,7 +109,7 @@ public sealed partial class RuleEditorPage : Page
             options.Add(new("Deleted server", _target));
 
         TargetBox.ItemsSource = options;
-        TargetBox.DisplayMemberPath = nameof(TargetOption2.Label);
+        TargetBox.DisplayMemberPath = nameof(TargetOption.Label);
         // Relies on RuleTarget equality by value so a fresh RuleTarget.Server with the same id
         // matches the one built above.
         TargetBox.SelectedIndex = options.FindIndex(o => o.Target.Equals(_target));
@@ -225,7 +225,7 @@ public sealed partial class RuleEditorPage : Page
 
     private void TargetBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (_loading || TargetBox.SelectedItem is not TargetOption2 t) return;
+        if (_loading || TargetBox.SelectedItem is not TargetOption t) return;
         _target = t.Target;
         _targetChosen = true;
     }
@@ -280,5 +280,4 @@ public sealed partial class RuleEditorPage : Page
     private void Back_Click(object sender, RoutedEventArgs e) => App.Window?.Navigate("rules");
 
     private record ModeOption(string Label, DomainMode Mode);
-    private record TargetOption2(string Label, RuleTarget Target);
 }

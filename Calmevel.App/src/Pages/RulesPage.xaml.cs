@@ -114,7 +114,7 @@ public sealed partial class RulesPage : Page
         options.Add(("Block", RuleTarget.Block));
         // A rest target whose server no longer exists gets its own entry, so the picker can still
         // show it instead of silently matching nothing and reading as "Selected server".
-        if (current is RuleTarget.Server { Id: { } current_id } && options.All(o => o.Target is not RuleTarget.Server x || x.Id != current_id))
+        if (current is RuleTarget.Server { Id: { } currentId } && options.All(o => o.Target is not RuleTarget.Server x || x.Id != currentId))
             options.Add(("Deleted server", current));
 
         RestPicker.ItemsSource = options.Select(o => new TargetOption(o.Label, o.Target)).ToList();

@@ -77,7 +77,7 @@ public sealed class HelperClient
         var until = DateTime.UtcNow + timeout;
         while (true)
         {
-            var pipe = new NamedPipeClientStream(".", HelperPipe.ServiceName, PipeDirection.InOut, PipeOptions.Asynchronous);
+            var pipe = new NamedPipeClientStream(".", HelperPipe.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             try
             {
                 // A service that has just started may not have its pipe up yet: try until the time is up.

@@ -234,7 +234,7 @@ public sealed class UpdateService
                     UseShellExecute = true,
                 });
             }
-            catch (System.ComponentModel.Win32Exception illEx) when (illEx.NativeErrorCode == 1223)
+            catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223)
             {
                 // Declining the elevation prompt is not a failure worth surfacing as one.
                 Set(UpdateState.Available, "The update was cancelled. You can try again any time.");

@@ -208,11 +208,11 @@ public static class Routing
                     var ipPatterns = new List<string>();       // geoip/ip mix
                     foreach (var listId in l.ListIds)
                     {
-                        var req = RuleList.Find(listId);
+                        var list = RuleList.Find(listId);
                         // A list id that no longer resolves is skipped without comment; the rest
                         // of the rule still applies.
-                        if (req == null) continue; // deleted since it was saved
-                        foreach (var tag in req.Domains)
+                        if (list == null) continue; // deleted since it was saved
+                        foreach (var tag in list.Domains)
                         {
                             var fname = RuleFiles.Get(tag.File).FileName;
                             // RuleFiles lists each file once, in first-use order, across all
@@ -220,7 +220,7 @@ public static class Routing
                             if (!ruleFiles.Contains(fname)) ruleFiles.Add(fname);
                             domainPatterns.Add($"ext:{fname}:{tag.Tag}");
                         }
-                        foreach (var tag in req.Ips)
+                        foreach (var tag in list.Ips)
                         {
                             var fname = RuleFiles.Get(tag.File).FileName;
                             if (!ruleFiles.Contains(fname)) ruleFiles.Add(fname);

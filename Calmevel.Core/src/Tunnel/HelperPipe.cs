@@ -7,7 +7,7 @@ namespace Calmevel.Core.Tunnel;
 /// <summary>Request/response over the pipe: one JSON object per line</summary>
 public static class HelperPipe
 {
-    public const string ServiceName = "calmevel-helper-service";
+    public const string PipeName = "calmevel-helper-service";
 
     /// <summary>
     /// Shared by both pipe ends so property names and enum text match. Nulls are left out when

@@ -153,7 +153,7 @@ public static class TunnelPlanner
         // ProbeHost is resolved for the pinned DNS hosts but is not a proxy server, so its
         // addresses are excluded. Literal IP endpoints are added back because HostnamesIn never
         // sends them to resolve.
-        var proxyHosts = addresses
+        var serverIps = addresses
             .Where(kv => kv.Key != ProbeHost)
             .SelectMany(kv => kv.Value)
             .Concat(LiteralIps(outbounds))
@@ -161,7 +161,7 @@ public static class TunnelPlanner
             .Distinct()
             .ToList();
 
-        return new TunnelPlan(config, probes, proxyHosts);
+        return new TunnelPlan(config, probes, serverIps);
     }
 
     /// <summary>
