@@ -143,7 +143,7 @@ internal sealed class TunnelController {
         // Logged before throwing so the log records whether Xray was still running when the
         // adapter never appeared.
         if (tun is null)
-            Log.Write($"connect: no 'CalmevelTun' adapter after 45 s (xray running: {!_xray.HasExited}); wintun.dll: {File.Exists(Path.Combine(EngineDir, "wintun.dll"))}");
+            Log.Write($"connect: no '{TunnelPlanner.TunName}' adapter after 45 s (xray running: {!_xray.HasExited}); wintun.dll: {File.Exists(Path.Combine(EngineDir, "wintun.dll"))}");
         // An exited Xray is reported first, since its own output says more than a missing adapter.
         if (_xray.HasExited)
             throw new InvalidOperationException(XrayFailure());

@@ -10,6 +10,7 @@ using Calmevel.App.Services;
 using Calmevel.App.ViewModels;
 using Calmevel.Core;
 using Calmevel.Core.Config;
+using Calmevel.Core.Tunnel;
 using Calmevel.Core.Update;
 using Visibility = Microsoft.UI.Xaml.Visibility;
 
@@ -249,7 +250,7 @@ public sealed partial class HomePage : Page
         {
             // The adapter the service created, looked up by name each tick; it goes away on its own when the
             // tunnel is torn down.
-            var iface = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Name == "CalmevelTun");
+            var iface = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Name == TunnelPlanner.TunName);
             if (iface is null) return;
 
             var stats = iface.GetIPv4Statistics();

@@ -171,7 +171,7 @@ public sealed class UpdateService
                     throw new HttpRequestException($"The download failed ({(int)response.StatusCode}).");
                 // The declared length is checked up front and the running total is checked again,
                 // since a server can omit or understate Content-Length.
-                if (response.Content.Headers.ContentLength is > 300L * 1024 * 1024)
+                if (response.Content.Headers.ContentLength is > UpdateFeed.MaxDownloadBytes)
                     throw new InvalidDataException("The download is larger than expected, so it was stopped.");
 
                 await using (var net = await response.Content.ReadAsStreamAsync())
@@ -185,7 +185,7 @@ public sealed class UpdateService
                     {
                         stalled.CancelAfter(TimeSpan.FromSeconds(60));
                         total += read;
-                        if (total > 300L * 1024 * 1024)
+                        if (total > UpdateFeed.MaxDownloadBytes)
                             throw new InvalidDataException("The download is larger than expected, so it was stopped.");
                         await file.WriteAsync(buffer.AsMemory(0, read));
                         // Progress is published at most about every 150 ms so listeners aren't

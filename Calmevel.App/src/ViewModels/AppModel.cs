@@ -445,7 +445,7 @@ public sealed partial class AppModel : ObservableObject, INotifyPropertyChanged
             // With no rules and the rest going to the chosen server, the list is empty rather than
             // a lone "Rest of traffic" line.
             if (lines.Count == 0 && restIsChosen) return Array.Empty<RouteLine>();
-            lines.Add(new RouteLine("rest-of-traffic", "Rest of traffic", rest, selected.Id));
+            lines.Add(new RouteLine(ConfigRouting.RestRuleId, ConfigRouting.RestRuleName, rest, selected.Id));
             return lines;
         }
     }
