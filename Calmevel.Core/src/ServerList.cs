@@ -22,11 +22,11 @@ public sealed record ServerList
 public sealed record RoutingSettings
 {
     [JsonPropertyName("rules")]
-    public List<Calmevel.Core.Config.RoutingRule> Rules { get; init; } = new();
+    public List<RoutingRule> Rules { get; init; } = new();
 
     [JsonPropertyName("killSwitch")]
     public bool KillSwitch { get; init; }
 
     [JsonPropertyName("restTarget")]
-    public Calmevel.Core.Config.RuleTarget? RestTarget { get; init; }
+    public RuleTarget? RestTarget { get; init; }
 }

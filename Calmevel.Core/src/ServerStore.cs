@@ -122,8 +122,7 @@ public sealed class ServerStore
         // Time first, so ids created later sort after earlier ones as long as the length in base36
         // stays the same.
         var time = Base36(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
-        var rnd = Random.Shared;
-        return time + new string([.. Enumerable.Range(0, 6).Select(_ => Alphabet[rnd.Next(Alphabet.Length)])]);
+        return time + new string([.. Enumerable.Range(0, 6).Select(_ => Alphabet[Random.Shared.Next(Alphabet.Length)])]);
     }
 
     private const string Alphabet = "0123456789abcdefghijklmnopqrstuvwxyz";

@@ -207,12 +207,10 @@ internal sealed class TunnelController {
         xray.BeginErrorReadLine();
         // The config goes through stdin and never to disk; closing the stream ends the input that
         // "stdin:" reads.
-        xray.StandardInput.Write(Js(config));
+        xray.StandardInput.Write(config.ToJsonString());
         xray.StandardInput.Close();
         _xray = xray;
     }
-
-    private static string Js(JsonObject o) => o.ToJsonString();
 
     /// <summary>The last 2000 characters of what xray has said so far, newest last.</summary>
     private string XrayOutput() {
@@ -300,8 +298,6 @@ internal sealed class TunnelController {
         // blocked while the error is shown.
         if (!keepKillSwitch && (!keepError || !KillSwitch.Active))
             await KillSwitch.DisableAsync();
-        else if (keepError)
-            _ = KillSwitch.Active;
         // Cancelled first, so the background probes of this session stop with it.
         _run?.Cancel();
         _run?.Dispose();

@@ -353,9 +353,8 @@ public sealed partial class HomePage : Page
 
     private async void PasteServers_Click(object sender, RoutedEventArgs e)
     {
-        var servers = _model.Servers;
         var text = await Fx.ClipboardTextAsync();
-        var (added, invalid) = servers.Add(text);
+        var (added, invalid) = _model.Servers.Add(text);
         Notice(Fx.AddServersMessage(added, invalid), Fx.SeverityFor(added, invalid));
     }
 

@@ -109,7 +109,7 @@ public sealed partial class RulesPage : Page
         // A missing rest target is treated as the selected server.
         var current = _model.Routing.Settings.RestTarget ?? RuleTarget.Selected;
         var options = new List<(string Label, RuleTarget Target)> { ("Selected server", RuleTarget.Selected) };
-        options.AddRange(_model.Servers.Servers.Select(s => (s.DisplayName ?? "", (RuleTarget)new RuleTarget.Server(s.Id))));
+        options.AddRange(_model.Servers.Servers.Select(s => (s.DisplayName, (RuleTarget)new RuleTarget.Server(s.Id))));
         options.Add(("Direct (no VPN)", RuleTarget.Direct));
         options.Add(("Block", RuleTarget.Block));
         // A rest target whose server no longer exists gets its own entry, so the picker can still
@@ -132,7 +132,7 @@ public sealed partial class RulesPage : Page
 
     private void RefreshFiles()
     {
-        var wanted = Calmevel.Core.Config.RuleList.FilesFor(_model.Routing.Rules.SelectMany(r => r.Match is RuleMatch.Lists l ? l.ListIds : Enumerable.Empty<string>())).Select(RuleFiles.Get).ToList();
+        var wanted = RuleList.FilesFor(_model.Routing.Rules.SelectMany(r => r.Match is RuleMatch.Lists l ? l.ListIds : Enumerable.Empty<string>())).Select(RuleFiles.Get).ToList();
         FilesSection.Visibility = Fx.Vis(wanted.Count > 0);
         UpdateAll.IsEnabled = _model.RuleFiles.Downloading.Count == 0;
         FilesList.ItemsSource = wanted.Select(file => {
@@ -160,7 +160,7 @@ public sealed partial class RulesPage : Page
     private static string Ago(DateTime t) { var age = DateTime.Now - t; return age.TotalMinutes < 1 ? "just now" : age.TotalHours < 1 ? $"{(int)age.TotalMinutes} min ago" : age.TotalDays < 1 ? $"{(int)age.TotalHours} h ago" : $"{(int)age.TotalDays} d ago"; }
 
     private void UpdateAll_Click(object sender, RoutedEventArgs e) =>
-        Download(Calmevel.Core.Config.RuleList.FilesFor(_model.Routing.Rules.SelectMany(r => r.Match is RuleMatch.Lists l ? l.ListIds : Enumerable.Empty<string>())).Select(f => RuleFiles.Get(f).FileName));
+        Download(RuleList.FilesFor(_model.Routing.Rules.SelectMany(r => r.Match is RuleMatch.Lists l ? l.ListIds : Enumerable.Empty<string>())).Select(f => RuleFiles.Get(f).FileName));
 
     private async void Download(IEnumerable<string> names)
     {

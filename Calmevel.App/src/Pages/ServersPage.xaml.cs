@@ -124,7 +124,7 @@ public sealed partial class ServersPage : Page
     {
         // This walks up from the tapped element. A tap on any descendant of a row button counts as
         // a button tap, not a row selection.
-        for (; d is not null; d = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetParent(d))
+        for (; d is not null; d = VisualTreeHelper.GetParent(d))
             if (d is Button) return true;
         return false;
     }

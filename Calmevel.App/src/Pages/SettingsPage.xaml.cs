@@ -116,7 +116,7 @@ public sealed partial class SettingsPage : Page
         _loading = false;
     }
 
-    private void Theme_SelectionChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void Theme_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (_loading || ThemeBox.SelectedItem is not ComboBoxItem { Tag: string theme }) return;
         _model.UpdateSettings(s => s with { Theme = theme });
@@ -168,7 +168,7 @@ public sealed partial class SettingsPage : Page
         UpdateProxyHint();
     }
 
-    private void ProxyPort_ValueChanged(Microsoft.UI.Xaml.Controls.NumberBox sender, Microsoft.UI.Xaml.Controls.NumberBoxValueChangedEventArgs args)
+    private void ProxyPort_ValueChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)
     {
         // NaN means the box was cleared; the saved port is kept rather than writing an invalid
         // value.

@@ -298,7 +298,7 @@ public static class Routing
 
         // Pin DNS (:53) to the tunnel resolvers through the primary server, placed just
         // before the final catch-all so lookups don't follow the rest-of-traffic target.
-        var cfgRules = (JsonArray)((JsonObject)built.Config["routing"]!)["rules"]!;
+        var cfgRules = (JsonArray)built.Config["routing"]!["rules"]!;
         // The catch-all is missing when the rest target is unknown or names a deleted server; in
         // that case no DNS rule is added.
         if (cfgRules.Count > 0 && cfgRules[^1]?["ruleTag"]?.GetValue<string>() == RestRuleId)

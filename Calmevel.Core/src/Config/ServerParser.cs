@@ -137,8 +137,7 @@ public static class ServerParser
             // with a stray "[Peer]" line goes on to link parsing.
             if (HasWireGuardSection(t, peer: false)) return ParseResult.Success(ShareLinks.ParseWireGuardConf(t));
         }
-        catch (ParseError e) { return ParseResult.Failure(e.Message); }
-        catch (Exception e)  { return ParseResult.Failure(e.Message); }
+        catch (Exception e) { return ParseResult.Failure(e.Message); }
         // Share-link parsing returns its own result, so its failures are not caught here.
         return ShareLinks.ParseShareLink(t);
     }

@@ -39,11 +39,10 @@ public static class ShareLinkEdit
     /// <summary>The link's current values, percent-decoded for display.</summary>
     public static LinkAdvanced Read(string link)
     {
-        var pairs   = Pairs(link).ToList();
         string vcn  = "";
         var headers = new List<KeyValuePair<string, string>>();
 
-        foreach (string pair in pairs)
+        foreach (string pair in Pairs(link))
         {
             string key = KeyOf(pair);
             // When a key repeats, the last vcn wins and headers from every headers pair are

@@ -50,10 +50,9 @@ public static class TunnelPlanner
             throw new InvalidOperationException("The config has no server");
 
         // The first outbound is the default proxy; it needs a tag to be probed.
-        var tagged = outbounds[0];
         // The first outbound's tag is read back in ProbedTags with a non-null cast, so it must be
         // set before that call.
-        tagged["tag"] ??= "proxy";
+        outbounds[0]["tag"] ??= "proxy";
         foreach (var outbound in outbounds)
             outbound.Remove("sendThrough");
 
