@@ -3,9 +3,9 @@ using System.Text.RegularExpressions;
 namespace Calmevel.Core.Tunnel;
 
 /// <summary>
-/// What the tunnel forwarded — one line per connection, read from sing-box's access log.
+/// What the tunnel forwarded — one line per connection, read from Xray's access log.
 ///
-/// Calmevel asks sing-box for an access log and nothing else: it tells where each connection went
+/// Calmevel asks Xray for an access log and nothing else: it tells where each connection went
 /// (a hostname for anything the browser resolves through the tunnel) and which route claimed it,
 /// which is exactly what "where does this app's traffic go" should look like. It doesn't, and
 /// shouldn't, record bytes, page URLs, or anything inside encrypted sessions.
@@ -18,7 +18,7 @@ public sealed record AccessLogEntry(
     string Host,
     /// <summary>The port, when the target named one.</summary>
     int? Port,
-    /// <summary>Who made the connection, as sing-box names them.</summary>
+    /// <summary>Who made the connection, as Xray names them.</summary>
     string From,
     /// <summary>How the traffic arrived — the VPN adapter, or Calmevel's local proxy.</summary>
     string Inbound,
@@ -62,9 +62,9 @@ public sealed record AccessLogEntry(
 }
 
 /// <summary>
-/// Reads sing-box's access-log lines into <see cref="AccessLogEntry"/>s.
+/// Reads Xray's access-log lines into <see cref="AccessLogEntry"/>s.
 ///
-/// sing-box writes one line per connection, in this shape:
+/// Xray writes one line per connection, in this shape:
 ///
 ///     2026/07/14 09:12:05 from tcp:10.20.20.2:51344 accepted tcp:youtube.com:443 [tun-in -> proxy]
 ///
@@ -73,12 +73,12 @@ public sealed record AccessLogEntry(
 ///     2026/07/14 09:12:07 from tcp:10.20.20.2:51345 accepted http://example.com/ [local-proxy >> direct]
 ///
 /// Parsing is tolerant: a line in another shape becomes null (and is dropped) rather than an
-/// error, so a future sing-box release rewording its logs degrades to an empty list, not a
+/// error, so a future Xray release rewording its logs degrades to an empty list, not a
 /// broken page.
 /// </summary>
 public static class AccessLog
 {
-    // accepted / rejected, an optional fractional second, then the route sing-box matched.
+    // accepted / rejected, an optional fractional second, then the route Xray matched.
     private static readonly Regex Line = new(
         @"^(?<t>\d{4}/\d\d/\d\d \d\d:\d\d:\d\d)(?:\.\d+)? from (?<from>\S+) (?<verdict>accepted|rejected) (?<target>\S+)(?: \[(?<in>\S+) (?:->|>>) (?<out>\S+)\])?",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
@@ -112,7 +112,7 @@ public static class AccessLog
     }
 
     /// <summary>
-    /// A target that was a URL comes out of sing-box as the whole URL; its host and port are
+    /// A target that was a URL comes out of Xray as the whole URL; its host and port are
     /// taken from it. Everything else is an address, and splits as host:port.
     /// </summary>
     private static (string Network, string Host, int? Port) ParseTarget(string target)

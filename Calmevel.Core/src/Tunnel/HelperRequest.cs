@@ -10,11 +10,11 @@ namespace Calmevel.Core.Tunnel;
 /// </summary>
 public sealed record HelperRequest
 {
-    /// <summary>"status", "start", "stop", or "quit".</summary>
+    /// <summary>"status", "start", "stop", or "shutdown".</summary>
     [JsonPropertyName("type")]
     public string Type { get; init; } = "status";
 
-    /// <summary>A complete sing-box JSON configuration.</summary>
+    /// <summary>A complete Xray JSON configuration.</summary>
     [JsonPropertyName("config")]
     public string? Config { get; init; }
 
@@ -26,7 +26,7 @@ public sealed record HelperRequest
     [JsonPropertyName("killSwitch")]
     public bool KillSwitch { get; init; }
 
-    /// <summary>True to enable verbose sing-box logging.</summary>
+    /// <summary>True to enable verbose Xray logging.</summary>
     [JsonPropertyName("verbose")]
     public bool Verbose { get; init; }
 
