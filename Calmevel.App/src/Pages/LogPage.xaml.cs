@@ -115,10 +115,10 @@ public sealed partial class LogPage : Page
         {
             // A missing file counts as truncation only if something had already been read.
             // Resetting to 0 makes a file that appears later be read from its start.
-            bool was = _position > 0;
+            bool hadRead = _position > 0;
             _position = 0;
             _partialLine = "";
-            return (lines, was);
+            return (lines, hadRead);
         }
 
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
